@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Updater
+{
+    public partial class App : Application
+    {
+    }
+}
