@@ -328,7 +328,7 @@ public sealed class WebcastWebSocketClient : IDisposable
 
             // Unknown messages raise only UnknownMessageReceived, never the decoded or normalized
             // events. A blank reason is reported as "unsupported-method".
-            if (dispatched.Kind == DecodedWebcastMessageKind.Unknown)
+            if (dispatched.Kind == WebcastMessageKind.Unknown)
             {
                 UnknownMessageReceived?.Invoke(this, new UnknownMessage
                 {
