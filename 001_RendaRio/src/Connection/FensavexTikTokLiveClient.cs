@@ -383,6 +383,7 @@ public sealed class FensavexTikTokLiveClient : IDisposable
             DownloadGiftInfo = options.EnableExtendedGiftInfo,
             SigningKey = options.SigningServerApiKey,
             CustomSigningServerUrl = options.CustomSigningServerUrl,
+            TikTokWebUrl = options.TikTokWebUrl,
             PrintToConsole = options.LogDebug,
             LogLevel = options.LogLevel,
             PrintMessageData = options.PrintMessageData,
@@ -440,6 +441,11 @@ public sealed class FensavexTikTokLiveClientOptions
     public string CustomSigningServerUrl { get; init; } = string.Empty;
 
     public string SigningServerApiKey { get; init; } = string.Empty;
+
+    /// <summary>
+    /// TikTok's web address, where the live page and the room info are fetched.
+    /// </summary>
+    public string TikTokWebUrl { get; init; } = "https://www.tiktok.com/";
 
     public IReadOnlyDictionary<string, string> SessionCookies { get; init; } = new Dictionary<string, string>();
 
