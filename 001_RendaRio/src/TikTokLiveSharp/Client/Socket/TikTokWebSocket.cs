@@ -10,6 +10,7 @@ namespace TikTokLiveSharp.Client.Socket;
 public sealed class TikTokWebSocket : ITikTokWebSocket
 {
     private readonly ClientWebSocket _socket = new();
+    private readonly SemaphoreSlim _sendGate = new(1, 1);
     private readonly CookieContainer _cookieJar;
     private readonly IReadOnlyDictionary<string, string> _cookies;
     private readonly CancellationToken _cancellationToken;
@@ -72,8 +73,20 @@ public sealed class TikTokWebSocket : ITikTokWebSocket
         }
     }
 
+    /// <summary>
+    /// Acks and heartbeats are written from different loops, and a web socket takes one send at a
+    /// time, so sends wait their turn.
+    /// </summary>
     public async Task WriteMessage(ArraySegment<byte> buffer)
     {
-        await _socket.SendAsync(buffer, WebSocketMessageType.Binary, true, _cancellationToken).ConfigureAwait(false);
+        await _sendGate.WaitAsync(_cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await _socket.SendAsync(buffer, WebSocketMessageType.Binary, true, _cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _sendGate.Release();
+        }
     }
 }
