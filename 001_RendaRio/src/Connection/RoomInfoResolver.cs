@@ -18,7 +18,8 @@ public sealed class RoomInfoResolver
 
     /// <summary>
     /// A configured RoomId is used as it is, with nothing fetched. Otherwise the room info's
-    /// data.user.roomId wins over the "roomId" in the page; neither throws.
+    /// data.user.roomId wins over the "roomId" in the page, and a failed fetch or a room id in
+    /// neither throws.
     /// </summary>
     public async Task<ResolvedRoomInfo> ResolveAsync(CancellationToken cancellationToken = default)
     {
