@@ -96,4 +96,17 @@ public sealed class FrameTests
         Assert.Null(broken.DecodedPayload);
         Assert.Throws<ArgumentException>(() => WebcastMessageDispatcher.Dispatch(" ", 1, 0, []));
     }
+
+    [Fact]
+    public void Dispatch_DecodesABarrageBackgroundAndAnAvatarHeight_AsTheWireLaysThemOut()
+    {
+        // Barrage field 7 is its background image; image field 3 is its height (an int32).
+        var barrage = WebcastMessageDispatcher.Dispatch("WebcastBarrageMessage", 1, 0, [0x3A, 0x03, 0x0A, 0x01, 0x78]);
+        var chat = WebcastMessageDispatcher.Dispatch("WebcastChatMessage", 2, 0,
+            [0x12, 0x08, 0x4A, 0x02, 0x18, 0x64, 0x1A, 0x02, 0x41, 0x6C, 0x1A, 0x02, 0x68, 0x69]);
+
+        Assert.Equal((WebcastMessageKind.Barrage, WebcastMessageKind.Chat), (barrage.Kind, chat.Kind));
+        var message = chat.GetPayload<ChatMessage>()!;
+        Assert.Equal(("Al", "hi"), (message.User!.NickName, message.Content));
+    }
 }

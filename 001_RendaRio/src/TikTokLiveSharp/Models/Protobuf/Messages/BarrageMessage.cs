@@ -11,9 +11,9 @@ public class BarrageMessage : AProtoBase
     [ProtoMember(3)] public BarrageMsgType MsgType { get; set; }
     [ProtoMember(5)] public Text? Content { get; set; }
     /// <summary>
-    /// The wire number of the user is not known; 7 is unused by the other members.
+    /// The wire number of the user is not known; 25 is the first number the wire leaves free.
     /// </summary>
-    [ProtoMember(7)] public User? User { get; set; }
+    [ProtoMember(25)] public User? User { get; set; }
     [ProtoMember(24)] public Text? CommonBarrageContent { get; set; }
     [ProtoMember(100)] public UserGradeParam? UserGradeParam { get; set; }
     [ProtoMember(101)] public FansLevelParam? FansLevelParam { get; set; }

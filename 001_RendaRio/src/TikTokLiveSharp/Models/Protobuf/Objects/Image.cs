@@ -8,7 +8,7 @@ public class Image : AProtoBase
     [ProtoMember(1)] public List<string> Urls { get; set; } = new();
     [ProtoMember(2)] public string? Uri { get; set; }
     /// <summary>
-    /// The wire number is not known; 3 is unused by the other members.
+    /// The wire number is not known; 10 is the first number the wire leaves free.
     /// </summary>
-    [ProtoMember(3)] public string? OpenWebUrl { get; set; }
+    [ProtoMember(10)] public string? OpenWebUrl { get; set; }
 }
