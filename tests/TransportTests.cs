@@ -92,4 +92,29 @@ public sealed class TransportTests
         await StandIn.WaitUntil(() => log.Count(line => line == "ack 5") == 2);
         await transport.DisconnectAsync();
     }
+
+    [Fact]
+    public async Task Reconnect_ThenTheOldLoopFails_KeepsTheNewSocket()
+    {
+        var log = new ConcurrentQueue<string>();
+        using var server = StandIn.Start(log);
+        using var client = new FensavexTikTokLiveClient(StandIn.Options(server));
+        var transport = await client.CreateTransportClientAsync();
+        var faults = 0;
+        transport.TransportFaulted += (_, _) => Interlocked.Increment(ref faults);
+        // The first frame's subscriber reconnects and then fails, so the old receive loop fails after its lifetime ended.
+        var reconnected = 0;
+        transport.FrameDecoded += (_, _) =>
+        {
+            if (Interlocked.Exchange(ref reconnected, 1) == 1)
+                return;
+            transport.ReconnectAsync().GetAwaiter().GetResult();
+            throw new InvalidOperationException("a subscriber failed");
+        };
+        await transport.ConnectAsync();
+        await StandIn.WaitUntil(() => faults == 1 && log.Contains("ack 5"));
+
+        Assert.Equal((Connected, true), (transport.State, transport.Connected));
+        await transport.DisconnectAsync();
+    }
 }

@@ -166,11 +166,12 @@ public sealed class WebcastWebSocketClient : IDisposable
         if (_disposed)
             return;
 
-        // Only cancels the lifetime token and disposes the gate. The socket is not disconnected
-        // here.
+        // Cancels the lifetime token, closes the socket and disposes the token source and the gate.
         _disposed = true;
         _disconnectRequested = true;
         _lifetimeCts?.Cancel();
+        DisconnectSocketCoreAsync().GetAwaiter().GetResult();
+        _lifetimeCts?.Dispose();
         _lifecycleGate.Dispose();
     }
 
@@ -203,7 +204,18 @@ public sealed class WebcastWebSocketClient : IDisposable
             mergedCookies,
             cancellationToken,
             _options.Proxy);
-        await _socket.Connect(WebSocketUrl).ConfigureAwait(false);
+        try
+        {
+            await _socket.Connect(WebSocketUrl).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A socket that failed to connect is closed, so a retry does not leave it behind.
+            await DisconnectSocketCoreAsync().ConfigureAwait(false);
+            SetState(WebcastConnectionState.Faulted);
+            throw;
+        }
+
         SetState(WebcastConnectionState.Connected);
     }
 
@@ -408,8 +420,21 @@ public sealed class WebcastWebSocketClient : IDisposable
             return;
         }
 
-        SetState(_options.ReconnectPolicy.Enabled ? WebcastConnectionState.Reconnecting : WebcastConnectionState.Faulted);
-        await DisconnectSocketCoreAsync().ConfigureAwait(false);
+        // Taken inside the gate: a cancelled token means a reconnect has already replaced this
+        // loop's socket, and the new one is left alone.
+        await _lifecycleGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (cancellationToken.IsCancellationRequested)
+                return;
+
+            SetState(_options.ReconnectPolicy.Enabled ? WebcastConnectionState.Reconnecting : WebcastConnectionState.Faulted);
+            await DisconnectSocketCoreAsync().ConfigureAwait(false);
+        }
+        finally
+        {
+            _lifecycleGate.Release();
+        }
     }
 
     private void SetState(WebcastConnectionState state)
