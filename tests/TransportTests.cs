@@ -40,6 +40,19 @@ public sealed class TransportTests
     }
 
     [Fact]
+    public async Task CreateTransportClient_Again_ReleasesThePreviousSocket()
+    {
+        var log = new ConcurrentQueue<string>();
+        using var server = StandIn.Start(log);
+        using var client = new FensavexTikTokLiveClient(StandIn.Options(server));
+        await client.ConnectWithFensavexTransportAsync();
+        await StandIn.WaitUntil(() => log.Contains("ack 5"));
+
+        await client.CreateTransportClientAsync();
+        await StandIn.WaitUntil(() => log.Contains("socket closed"));
+    }
+
+    [Fact]
     public async Task ResolveRoomInfo_ByUniqueId_OrConfiguredRoomId()
     {
         using var server = StandIn.Start(new());

@@ -119,8 +119,18 @@ public sealed class FensavexTikTokLiveClient : IDisposable
         ThrowIfDisposed();
 
         var bootstrap = await FetchSignedWebSocketBootstrapAsync(roomId, cancellationToken);
-        // Each call replaces the stored transport; a previous instance is neither disposed nor
-        // unsubscribed, and its events keep reaching this client.
+        // Each call replaces the stored transport; a previous instance is unsubscribed and disposed,
+        // which closes its socket.
+        if (_transportClient != null)
+        {
+            _transportClient.ConnectionStateChanged -= TransportClient_ConnectionStateChanged;
+            _transportClient.RawMessageReceived -= TransportClient_RawMessageReceived;
+            _transportClient.DecodedMessageReceived -= TransportClient_DecodedMessageReceived;
+            _transportClient.NormalizedEventReceived -= TransportClient_NormalizedEventReceived;
+            _transportClient.TransportFaulted -= TransportClient_TransportFaulted;
+            _transportClient.Dispose();
+        }
+
         _transportClient = new WebcastWebSocketClient(bootstrap, _options);
         _transportClient.ConnectionStateChanged += TransportClient_ConnectionStateChanged;
         _transportClient.RawMessageReceived += TransportClient_RawMessageReceived;
@@ -157,7 +167,8 @@ public sealed class FensavexTikTokLiveClient : IDisposable
             return _runTask;
 
         // Linked source lets StopAsync and Dispose cancel the run in addition to the caller's
-        // token.
+        // token. The source of a finished run is disposed first.
+        _runCts?.Dispose();
         _runCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // Connecting is raised before the task starts; Connected arrives later from the legacy
         // OnConnected event.
