@@ -27,7 +27,7 @@ public static class BarrageMessageNormalizer
         var eventNickname = NormalizationHelpers.GetEventParamValue(barrageMessage.Event, "nickname", "nickName", "displayName");
         var eventSecUid = NormalizationHelpers.GetEventParamValue(barrageMessage.Event, "secUid", "sec_uid");
         var eventProfilePictureUrl = NormalizationHelpers.GetEventParamValue(barrageMessage.Event, "profilePictureUrl", "avatarUrl", "avatar_url");
-        var eventDisplayType = NormalizationHelpers.GetEventParamValue(barrageMessage.Event, "displayType", "display_type", "displaytype");
+        var displayType = NormalizationHelpers.GetEventParamValue(barrageMessage.Event, "displayType", "display_type", "displaytype");
         var uniqueId = NormalizationHelpers.FirstNonEmpty(user?.DisplayId, user?.IdStr, eventUniqueId);
         // Prefers the id built from the user object, then the user id in the grade params, then
         // the event params.
@@ -50,7 +50,6 @@ public static class BarrageMessageNormalizer
             ? barrageMessage.FansLevelParam?.DisplayConfig ?? -1
             : barrageMessage.UserGradeParam?.DisplayConfig ?? -1;
         var barrageMsgType = barrageMessage.MsgType.ToString();
-        var displayType = eventDisplayType;
         // The type is decided from the content key and pattern only, not from the message's own
         // MsgType.
         var type = ResolveType(contentKey, pattern);
