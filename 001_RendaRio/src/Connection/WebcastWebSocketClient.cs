@@ -22,7 +22,7 @@ public sealed class WebcastWebSocketClient : IDisposable
     private bool _disposed;
     private bool _disconnectRequested;
 
-    [SuppressMessage("Style", "IDE0290:Use primary constructor", Justification = null)]
+    [SuppressMessage("Style", "IDE0290:Use primary constructor")]
     public WebcastWebSocketClient(SignedWebSocketBootstrap bootstrap, FensavexTikTokLiveClientOptions? options = null)
     {
         Bootstrap = bootstrap ?? throw new ArgumentNullException(nameof(bootstrap));
